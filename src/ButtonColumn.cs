@@ -185,7 +185,7 @@ namespace BetterSandbox
             return label;
         }
 
-        public TextMeshProUGUI Row(string name, Action onClick, Action after)
+        public TextMeshProUGUI Row(string name, Action onClick = null, Action after = null)
         {
             return Row(name, onClick, after, out _);
         }

@@ -1,0 +1,38 @@
+// Boots the plug-in in the stand-in host as the example does, one test at a time.
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BetterSandbox.Tests
+{
+    public abstract class Sandbox : IDisposable
+    {
+        protected static readonly string[] Cards = { "Fireball", "Big Bullet", "Shield Charge" };
+        protected static readonly string[] Maps = { "Forest_01", "Castle_Yard", "Sky_Bridge" };
+        private readonly StringWriter log = new StringWriter();
+        private readonly TextWriter console = Console.Out;
+
+        protected Sandbox(params string[] mods)
+        {
+            Console.SetOut(log);
+            Host.Boot(Cards, Maps, mods);
+        }
+
+        public void Dispose() => Console.SetOut(console);
+
+        protected string Log => log.ToString();
+
+        // Each line is an action, as a person types it in the example.
+        protected static void Do(params string[] lines)
+        {
+            foreach (var line in lines) Assert.Equal("", Host.Do(line));
+        }
+
+        protected static string Screen => Host.Show();
+        protected static bool Shows(string text) => Screen.Split('\n').Any(l => l.Trim() == text);
+    }
+}
