@@ -125,6 +125,7 @@ public class PlayerAssigner : MonoBehaviour
         player.data = data;
         data.player = player;
         data.playerVel = go.AddComponent<PlayerVelocity>();
+        data.playerVel.Simulate(false);
         data.input = go.AddComponent<GeneralInput>();
         data.healthHandler = go.AddComponent<HealthHandler>();
         data.view = go.AddComponent<PhotonView>();
@@ -157,8 +158,10 @@ public class GM_Test : MonoBehaviour
         PlayerManager.instance.PlayerJoinedAction += PlayerWasAdded;
     }
 
+    // A newcomer is spawned and set going, unless the game is paused then.
     private void PlayerWasAdded(Player player)
     {
+        if (EscapeMenuHandler.isEscMenu) return;
         var spawns = MapManager.instance.GetSpawnPoints();
         if (spawns.Length > 0) player.transform.localPosition = spawns[player.playerID % spawns.Length].localStartPos;
         player.data.playerVel.Simulate(true);

@@ -15,7 +15,12 @@ namespace RWF
         public static RWFMod instance;
         public int MaxTeams = 16;
 
-        private void Awake() => instance = this;
+        // More players than the game's four.
+        private void Awake()
+        {
+            instance = this;
+            PlayerAssigner.instance.maxPlayers = 16;
+        }
     }
 
     public static class CardBarHandlerExtensions
