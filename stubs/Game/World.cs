@@ -135,6 +135,7 @@ public class MapManager : MonoBehaviour
     private IEnumerator Load(string sceneName)
     {
         yield return null;
+        if (Array.IndexOf(levels, sceneName) < 0) { Debug.Log($"There is no map {sceneName}."); yield break; }
         if (currentMap != null) Destroy(currentMap.gameObject);
         var go = new GameObject(sceneName);
         var map = go.AddComponent<Map>();

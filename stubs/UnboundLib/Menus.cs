@@ -252,6 +252,20 @@ namespace UnboundLib.Utils.UI
             Ui.Button(top, "CLOSE", () => SetActive(false));
         }
 
-        public void SetActive(bool active) => mapMenuCanvas.SetActive(active);
+        private bool drawn;
+
+        // Shows the menu; the first time, it draws a preview of each level by loading it, and
+        // loads the current one again after.
+        public void SetActive(bool active)
+        {
+            mapMenuCanvas.SetActive(active);
+            var maps = MapManager.instance;
+            if (!active || drawn || maps.currentLevelID < 0) return;
+            drawn = true;
+            isDrawingLevels = true;
+            foreach (var level in LevelManager.levels.Keys) maps.RPCA_LoadLevel(level);
+            maps.RPCA_LoadLevel(maps.levels[maps.currentLevelID]);
+            isDrawingLevels = false;
+        }
     }
 }
