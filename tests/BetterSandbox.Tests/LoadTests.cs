@@ -17,7 +17,7 @@ namespace BetterSandbox.Tests
                 BetterSandboxPlugin.RandomCardLosers, BetterSandboxPlugin.RoundPick, BetterSandboxPlugin.RoundCardEveryone, BetterSandboxPlugin.RoundCardLosers },
                 e => Assert.False(e.Value));
 
-            var patched = Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).OrderBy(n => n);
+            var patched = Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Contains(BetterSandboxPlugin.Guid)).Select(m => m.DeclaringType.Name + "." + m.Name).OrderBy(n => n);
             Assert.Equal(new[] { "EscapeMenuHandler.Update", "GM_Test.PlayerDied", "MapManager.RPCA_LoadLevel" }, patched);
             // Entering the sandbox loaded a map through RPCA_LoadLevel, whose prefix remembered it.
             Assert.Equal(MapManager.instance.currentMap.name, SandboxController.CurrentMapKey);
