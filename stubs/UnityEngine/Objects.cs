@@ -417,10 +417,9 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Vector4 border { get; private set; }
-        public Texture2D texture { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
-            => new Sprite { texture = texture, border = border };
+            => new Sprite { border = border };
     }
 
     public enum SpriteMeshType { FullRect, Tight }
