@@ -77,7 +77,7 @@ public static class Host
             case "typing": DevConsole.isTyping = arg == "on"; return "";
             case "online":
                 if (arg == "off") PhotonNetwork.LeaveRoom();
-                else PhotonNetwork.JoinRoom("room", arg == "host");
+                else PhotonNetwork.JoinRoom(arg == "host");
                 return "";
             case "leave": RoundsGame.LeaveSandbox(); EngineHost.Frame(); return "";
             case "sandbox": RoundsGame.EnterSandbox(); EngineHost.Frame(); return "";

@@ -65,7 +65,6 @@ public class PlayerManager : MonoBehaviour
     public static PlayerManager instance;
     public List<Player> players = new List<Player>();
     public Action<Player> PlayerJoinedAction;
-    private bool playersVisible = true;
 
     private void Awake() => instance = this;
 
@@ -84,7 +83,8 @@ public class PlayerManager : MonoBehaviour
     public void SetPlayersSimulated(bool simulated) { foreach (var p in players) p.data.playerVel.Simulate(simulated); }
     public void SetPlayersPlaying(bool playing) { foreach (var p in players) p.data.isPlaying = playing; }
     public void RevivePlayers() { foreach (var p in players) p.data.healthHandler.Revive(); }
-    private void SetPlayersVisible(bool visible) => playersVisible = visible;
+    // Nothing is drawn, so there is nothing to hide.
+    private void SetPlayersVisible(bool visible) { }
 
     public void MovePlayers(SpawnPoint[] spawnPoints)
     {

@@ -267,8 +267,9 @@ public class CardChoice : MonoBehaviour
 public class CardChoiceVisuals : MonoBehaviour
 {
     public static CardChoiceVisuals instance;
-    internal int showing = -1;
     private void Awake() => instance = this;
-    public void Show(int pickerID, bool animateIn = false) => showing = pickerID;
-    public void Hide() => showing = -1;
+
+    // The pick screen draws nothing here; CardChoice does the pick.
+    public void Show(int pickerID, bool animateIn = false) { }
+    public void Hide() { }
 }

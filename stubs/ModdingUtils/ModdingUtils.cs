@@ -63,13 +63,14 @@ namespace ModdingUtils.Utils
         // The bar is emptied and filled again from the hand.
         private static void Rebar(Player player)
         {
-            var bars = HarmonyFreeField(CardBarHandler.instance);
+            var bars = Bars(CardBarHandler.instance);
             if (bars == null || player.playerID < 0 || player.playerID >= bars.Length || bars[player.playerID] == null) return;
             bars[player.playerID].ClearBar();
             foreach (var c in player.data.currentCards) SilentAddToCardBar(player.playerID, c);
         }
 
-        private static CardBar[] HarmonyFreeField(CardBarHandler handler)
+        // The game keeps its bars private.
+        private static CardBar[] Bars(CardBarHandler handler)
             => typeof(CardBarHandler).GetField("cardBars", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(handler) as CardBar[];
     }
 }

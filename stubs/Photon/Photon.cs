@@ -12,10 +12,7 @@ namespace Photon.Realtime
         public string NickName { get; set; }
     }
 
-    public class Room
-    {
-        public string Name { get; set; }
-    }
+    public class Room { }
 }
 
 namespace Photon.Pun
@@ -30,10 +27,10 @@ namespace Photon.Pun
         public static Photon.Realtime.Player LocalPlayer { get; } = new Photon.Realtime.Player { NickName = "" };
 
         // The host's part joins a room as its host or as a client, or leaves it.
-        public static void JoinRoom(string name, bool asHost)
+        public static void JoinRoom(bool asHost)
         {
             OfflineMode = false;
-            CurrentRoom = new Photon.Realtime.Room { Name = name };
+            CurrentRoom = new Photon.Realtime.Room();
             IsMasterClient = asHost;
         }
 

@@ -21,15 +21,11 @@ namespace UnboundLib
     public class Unbound : BaseUnityPlugin
     {
         public static IDictionary<string, bool> lockInputBools = new Dictionary<string, bool>();
-        internal static readonly List<string> clientSideMods = new List<string>();
-        internal static readonly List<string> menus = new List<string>();
         private static GameObject modOptions, modList;
 
         private void Awake()
         {
             lockInputBools.Clear();
-            clientSideMods.Clear();
-            menus.Clear();
             CardManager.Load();
             LevelManager.Load();
             GameModes.GameModeManager.Load();
@@ -38,12 +34,12 @@ namespace UnboundLib
             BuildModOptions();
         }
 
-        public static void RegisterClientSideMod(string GUID) => clientSideMods.Add(GUID);
+        // Only matters for checking mods between players, which one machine has no need of.
+        public static void RegisterClientSideMod(string GUID) { }
 
         // A button in the mod options menu; its menu is built on the first click.
         public static void RegisterMenu(string name, UnityAction buttonAction, Action<GameObject> guiAction, GameObject parentForMenu = null, bool showInPauseMenu = false)
         {
-            menus.Add(name);
             var menu = Ui.Panel(modOptions.transform, name + "Menu");
             var content = Ui.Panel(menu.transform, "Content");
             Ui.Button(menu.transform, "BACK", () => { menu.SetActive(false); modList.SetActive(true); });
@@ -142,7 +138,6 @@ namespace UnboundLib.GameModes
 {
     public class GameModeHandler
     {
-        public string Name;
         public Dictionary<string, object> Settings = new Dictionary<string, object>();
     }
 
@@ -157,8 +152,8 @@ namespace UnboundLib.GameModes
         {
             handlers.Clear();
             hooks.Clear();
-            handlers["Arms race"] = new GameModeHandler { Name = "Arms race", Settings = { ["pointsToWinRound"] = 2, ["roundsToWinGame"] = 5 } };
-            handlers["Sandbox"] = new GameModeHandler { Name = "Sandbox" };
+            handlers["Arms race"] = new GameModeHandler { Settings = { ["pointsToWinRound"] = 2, ["roundsToWinGame"] = 5 } };
+            handlers["Sandbox"] = new GameModeHandler();
             CurrentHandler = handlers["Sandbox"];
         }
 

@@ -13,7 +13,6 @@ namespace BetterSandbox.Tests
 
     public class BotTests : Sandbox
     {
-        private static List<Player> Players => PlayerManager.instance.players.OrderBy(p => p.playerID).ToList();
         private static SandboxController Controller => SandboxController.Instance;
         private static T Private<T>(string name) => (T)typeof(SandboxController).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Controller);
 
@@ -21,8 +20,7 @@ namespace BetterSandbox.Tests
             => ModdingUtils.Utils.Cards.instance.AddCardToPlayer(Players[id], UnboundLib.Utils.CardManager.GetCardInfoWithName(card), false, "", 0f, 0f, true);
 
         private static string Bar(int id)
-            => string.Join(",", ((CardBar[])typeof(CardBarHandler).GetField("cardBars", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(CardBarHandler.instance))[id]
-                .GetComponentsInChildren<TMPro.TMP_Text>(false).Select(t => t.text));
+            => string.Join(",", CardBars[id].GetComponentsInChildren<TMPro.TMP_Text>(false).Select(t => t.text));
 
         [Fact]
         public void BotsPanelAddsListsRemovesKillsAndRespawns()
@@ -123,13 +121,12 @@ namespace BetterSandbox.Tests
     {
         public RwfBarTests() : base("rwf") { }
 
-        private static int Bars => ((CardBar[])typeof(CardBarHandler).GetField("cardBars", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(CardBarHandler.instance)).Length;
-        private static int Teams => (int)typeof(SandboxController).GetMethod("TeamCount", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+        private static int Bars => CardBars.Length;
 
         [Fact]
         public void MorePlayersThanBarsRebuildsAndRefillsThem()
         {
-            Assert.Equal(16, Teams);
+            Assert.Equal(16, TeamCount());
             Do("press Space", "press F2", "wait 1", "click ADD BOT", "click ADD BOT", "wait 1");
             Assert.Equal(4, Bars);
             Do("click RANDOM CARD", "click ADD BOT", "click ADD BOT", "wait 1");
@@ -145,6 +142,6 @@ namespace BetterSandbox.Tests
     {
         [Fact]
         public void WithoutRwfTeamsAlternateInTwo()
-            => Assert.Equal(2, (int)typeof(SandboxController).GetMethod("TeamCount", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null));
+            => Assert.Equal(2, TeamCount());
     }
 }

@@ -10,7 +10,6 @@ namespace BetterSandbox.Tests
 {
     public class RoundTests : Sandbox
     {
-        private static List<Player> Players => PlayerManager.instance.players.OrderBy(p => p.playerID).ToList();
         private static string Score => UIHandler.instance.transform.Find("Canvas/RoundCounterSmall").GetComponent<TMPro.TMP_Text>().text;
 
         private void JoinWithBots(int bots)

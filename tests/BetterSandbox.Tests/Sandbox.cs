@@ -1,7 +1,9 @@
 // Boots the plug-in in the stand-in host as the example does, one test at a time.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -33,6 +35,13 @@ namespace BetterSandbox.Tests
         }
 
         protected static string Screen => Host.Show();
+        protected static List<Player> Players => PlayerManager.instance.players.OrderBy(p => p.playerID).ToList();
+
+        protected static CardBar[] CardBars
+            => (CardBar[])typeof(CardBarHandler).GetField("cardBars", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(CardBarHandler.instance);
+
+        protected static int TeamCount()
+            => (int)typeof(SandboxController).GetMethod("TeamCount", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
         protected static bool Shows(string text) => Screen.Split('\n').Any(l => l.Trim() == text);
     }
 }
