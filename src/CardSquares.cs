@@ -188,7 +188,7 @@ namespace BetterSandbox
         // The picture replaces the abbreviation.
         static void HideLetters(GameObject sq)
         {
-            var letters = sq.GetComponentInChildren<TextMeshProUGUI>();
+            var letters = sq.GetComponentInChildren<TextMeshProUGUI>(true);
             if (letters != null) letters.enabled = false;
         }
 

@@ -179,6 +179,8 @@ namespace UnboundLib.Utils.UI
         {
             cardMenuCanvas.SetActive(true);
             menuOpenFromOutside = fromOutside;
+            foreach (Transform row in cardMenuCanvas.transform.Find("CardMenu/Top/Categories/ButtonsScroll/Viewport/Content"))
+                row.Find("Toggle").gameObject.SetActive(toggleCategories);
             if (actions != null) SetAllButtonActions(actions);
         }
 

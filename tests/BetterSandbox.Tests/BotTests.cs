@@ -16,12 +16,6 @@ namespace BetterSandbox.Tests
         private static SandboxController Controller => SandboxController.Instance;
         private static T Private<T>(string name) => (T)typeof(SandboxController).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Controller);
 
-        private static void Give(int id, string card)
-            => ModdingUtils.Utils.Cards.instance.AddCardToPlayer(Players[id], UnboundLib.Utils.CardManager.GetCardInfoWithName(card), false, "", 0f, 0f, true);
-
-        private static string Bar(int id)
-            => string.Join(",", CardBars[id].GetComponentsInChildren<TMPro.TMP_Text>(false).Select(t => t.text));
-
         [Fact]
         public void BotsPanelAddsListsRemovesKillsAndRespawns()
         {

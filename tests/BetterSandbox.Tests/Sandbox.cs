@@ -40,6 +40,13 @@ namespace BetterSandbox.Tests
         protected static CardBar[] CardBars
             => (CardBar[])typeof(CardBarHandler).GetField("cardBars", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(CardBarHandler.instance);
 
+        // A card handed over by another mod, as ModdingUtils does it, on the card bar or not.
+        protected static void Give(int id, string card, bool bar = true)
+            => ModdingUtils.Utils.Cards.instance.AddCardToPlayer(Players[id], UnboundLib.Utils.CardManager.GetCardInfoWithName(card), false, "", 0f, 0f, bar);
+
+        protected static string Bar(int id)
+            => string.Join(",", CardBars[id].GetComponentsInChildren<TMPro.TMP_Text>(false).Select(t => t.text));
+
         protected static int TeamCount()
             => (int)typeof(SandboxController).GetMethod("TeamCount", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
         protected static bool Shows(string text) => Screen.Split('\n').Any(l => l.Trim() == text);
