@@ -987,10 +987,10 @@ namespace BetterSandbox
             if (targets.Count == 0) return "JOIN FIRST";
             if (targets.All(p => p.data.currentCards.Count == 0)) return "NO CARDS";
             if (Time.unscaledTime < busyUntil) return "ONE MOMENT...";
-            Request(Act.Undo, TargetCode(targets), "");
-            if (targets.Count > 1) return "- EVERYONE'S LAST CARD";
             var last = targets[0].data.currentCards; // the last card is removed next
-            return "- " + (last[last.Count - 1]?.cardName ?? "CARD").ToUpper();
+            string message = targets.Count > 1 ? "- EVERYONE'S LAST CARD" : "- " + (last[last.Count - 1]?.cardName ?? "CARD").ToUpper();
+            Request(Act.Undo, TargetCode(targets), "");
+            return message;
         }
 
         internal bool CardsSettling => Time.unscaledTime < busyUntil;

@@ -96,9 +96,12 @@ namespace BetterSandbox.Tests
             Assert.True(Shows("- FIREBALL"));
             Assert.Equal(2, Tiles().Count);
 
+            CardManager.cards["Fireball"].enabled = false;
             Do("click RANDOM CARD", "wait 0.5");
             Assert.Equal(3, Players[0].data.currentCards.Count);
+            string last = Players[0].data.currentCards.Last().cardName;
             Do("click UNDO LAST CARD", "wait 0.5");
+            Assert.True(Shows("- " + last.ToUpper()));
             Assert.Equal("Big Bullet,Fireball", Hand(0));
             Do("click CLEAR CARDS", "wait 0.5");
             Assert.True(Shows("CARDS CLEARED"));
