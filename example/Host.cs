@@ -80,6 +80,8 @@ public static class Host
                 else PhotonNetwork.JoinRoom(arg == "host");
                 return "";
             case "leave": RoundsGame.LeaveSandbox(); EngineHost.Frame(); return "";
+            // A normal game's pick phase starting: the game mode runs its PickStart hooks.
+            case "pick": UIHandler.instance.StartCoroutine(UnboundLib.GameModes.GameModeManager.TriggerHook("PickStart")); EngineHost.Frame(); return "";
             case "sandbox": RoundsGame.EnterSandbox(); EngineHost.Frame(); return "";
             case "show": return Show();
             default: return "unknown action: " + verb;

@@ -161,6 +161,9 @@ public class EscapeMenuHandler : MonoBehaviour
     public static bool isEscMenu;
     public GameObject menu;
 
+    // A new pause menu starts shut.
+    private void Awake() => isEscMenu = false;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
