@@ -13,7 +13,6 @@ namespace BetterSandbox.Tests
 
     public class BotTests : Sandbox
     {
-        private static SandboxController Controller => SandboxController.Instance;
         private static T Private<T>(string name) => (T)typeof(SandboxController).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Controller);
 
         [Fact]

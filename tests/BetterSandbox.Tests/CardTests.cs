@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using UnboundLib.Utils;
 using UnboundLib.Utils.UI;
 using UnityEngine;
@@ -11,7 +10,6 @@ namespace BetterSandbox.Tests
 {
     public class CardTests : Sandbox
     {
-        private static SandboxController Controller => SandboxController.Instance;
         private static string Hand(int id) => string.Join(",", Players[id].data.currentCards.Select(c => c.cardName));
 
         // The card list's tiles, in the order they stand.
@@ -21,9 +19,6 @@ namespace BetterSandbox.Tests
 
         private static bool CategoryToggleShown
             => ToggleCardsMenuHandler.cardMenuCanvas.transform.Find("CardMenu/Top/Categories/ButtonsScroll/Viewport/Content/Vanilla/Toggle").gameObject.activeSelf;
-
-        private static T Call<T>(string name, params object[] args)
-            => (T)typeof(SandboxController).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
 
         [Fact]
         public void CardMenuGivesTakesSwitchesModesAndGoesBack()

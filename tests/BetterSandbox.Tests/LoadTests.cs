@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;

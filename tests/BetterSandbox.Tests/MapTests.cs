@@ -7,11 +7,10 @@ namespace BetterSandbox.Tests
 {
     public class MapTests : Sandbox
     {
-        private static SandboxController Controller => SandboxController.Instance;
         private static string Current => MapManager.instance.currentMap.name;
 
         private static string RandomMapKey()
-            => (string)typeof(SandboxController).GetMethod("RandomMapKey", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Controller, new object[] { MapManager.instance });
+            => Call<string>("RandomMapKey", MapManager.instance);
 
         [Fact]
         public void MapMenuLoadsTogglesAndGoesBack()
@@ -74,11 +73,10 @@ namespace BetterSandbox.Tests
         public void RestoreUnfreezesOnlyWhatIsStillFrozen()
         {
             Do("press Space", "wait 0.2");
-            var restore = typeof(SandboxController).GetMethod("RestorePlayers", BindingFlags.Static | BindingFlags.NonPublic);
-            restore.Invoke(null, new object[] { false });
+            Call<object>("RestorePlayers", false);
             Assert.DoesNotContain("still frozen", Log);
             PlayerManager.instance.players[0].data.input.enabled = false;
-            restore.Invoke(null, new object[] { false });
+            Call<object>("RestorePlayers", false);
             Assert.Contains("PLAYER 1 was still frozen after the map change", Log);
             Assert.True(PlayerManager.instance.players[0].data.input.enabled);
         }

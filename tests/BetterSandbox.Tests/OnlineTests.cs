@@ -12,8 +12,7 @@ namespace BetterSandbox.Tests
         private static void Request(string act, int playerID, string key)
         {
             var acts = typeof(SandboxController).GetNestedType("Act", BindingFlags.NonPublic);
-            typeof(SandboxController).GetMethod("RPCA_Request", BindingFlags.Static | BindingFlags.NonPublic)
-                .Invoke(null, new object[] { (int)Enum.Parse(acts, act), playerID, key });
+            Call<object>("RPCA_Request", (int)Enum.Parse(acts, act), playerID, key);
         }
 
         [Fact]
@@ -61,8 +60,6 @@ namespace BetterSandbox.Tests
             Do("kill 2", "wait 2");
             Assert.DoesNotContain("Last one standing", Log);
         }
-
-        private static SandboxController Controller => SandboxController.Instance;
 
         [Fact]
         public void RequestsAreIgnoredOnAClientAndOutsideTheSandbox()

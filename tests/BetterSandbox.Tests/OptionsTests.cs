@@ -8,8 +8,6 @@ namespace BetterSandbox.Tests
 {
     public class OptionsTests : Sandbox
     {
-        private static SandboxController Controller => SandboxController.Instance;
-
         [Fact]
         public void OptionsMenuSetsTheRoundSettingsAndRebindsTheMenuKey()
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using HarmonyLib;
 using UnboundLib.GameModes;
 using Xunit;
@@ -75,15 +74,14 @@ namespace BetterSandbox.Tests
         public void RandomCardsForEveryoneAndForTheLosers()
         {
             JoinWithBots(1);
-            var give = typeof(SandboxController).GetMethod("GiveRandomCards", BindingFlags.Instance | BindingFlags.NonPublic);
             int[] Counts() => Players.Select(p => p.data.currentCards.Count).ToArray();
-            give.Invoke(SandboxController.Instance, new object[] { 0, true, true });
+            Call<object>("GiveRandomCards", 0, true, true);
             Assert.Equal(new[] { 1, 2 }, Counts());
-            give.Invoke(SandboxController.Instance, new object[] { 0, false, true });
+            Call<object>("GiveRandomCards", 0, false, true);
             Assert.Equal(new[] { 1, 3 }, Counts());
-            give.Invoke(SandboxController.Instance, new object[] { 0, true, false });
+            Call<object>("GiveRandomCards", 0, true, false);
             Assert.Equal(new[] { 2, 4 }, Counts());
-            give.Invoke(SandboxController.Instance, new object[] { 0, false, false });
+            Call<object>("GiveRandomCards", 0, false, false);
             Assert.Equal(new[] { 2, 4 }, Counts());
         }
 

@@ -47,8 +47,16 @@ namespace BetterSandbox.Tests
         protected static string Bar(int id)
             => string.Join(",", CardBars[id].GetComponentsInChildren<TMPro.TMP_Text>(false).Select(t => t.text));
 
-        protected static int TeamCount()
-            => (int)typeof(SandboxController).GetMethod("TeamCount", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+        internal static SandboxController Controller => SandboxController.Instance;
+
+        // A private method of the controller, static or not.
+        protected static T Call<T>(string name, params object[] args)
+        {
+            var method = typeof(SandboxController).GetMethod(name, BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic);
+            return (T)method.Invoke(method.IsStatic ? null : Controller, args);
+        }
+
+        protected static int TeamCount() => Call<int>("TeamCount");
         protected static bool Shows(string text) => Screen.Split('\n').Any(l => l.Trim() == text);
     }
 }
