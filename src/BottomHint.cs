@@ -73,6 +73,7 @@ namespace BetterSandbox
             }
 
             text.text = message;
+            text.enabled = true;
             group.alpha = 1f;
             // Showing cancels any fade that is running.
             hideFrom = -1f;

@@ -15,6 +15,9 @@ namespace BetterSandbox.Tests
         public void EnteringShowsTheHintHidesTheGamesHelpAndTurnsTheSwitchesOff()
         {
             BetterSandboxPlugin.KeepScoreWhenOneLeft.Value = true;
+            // The hint shows once first, so the second visit must show it again.
+            Do("wait 0.5");
+            Assert.True(Shows("PRESS F2 TO OPEN SANDBOX MENU"));
             Do("leave", "sandbox", "wait 0.5");
             Assert.False(BetterSandboxPlugin.KeepScoreWhenOneLeft.Value);
             Assert.True(Shows("PRESS F2 TO OPEN SANDBOX MENU"));
