@@ -202,16 +202,9 @@ public class UIHandler : MonoBehaviour
 
     public void DisplayScreenText(Color color, string text, float speed)
     {
-        screenText.text = text;
+        StartCoroutine(Announce(text, 2f));
+        // Announce has shown the line by now; it keeps the caller's colour.
         screenText.color = color;
-        screenText.gameObject.SetActive(true);
-        StartCoroutine(HideScreenText());
-    }
-
-    private IEnumerator HideScreenText()
-    {
-        yield return new WaitForSecondsRealtime(2f);
-        screenText.gameObject.SetActive(false);
     }
 
     // Shows a line on the screen for a while (the point visuals use it).

@@ -10,8 +10,6 @@ namespace BetterSandbox.Tests
 {
     public class CardTests : Sandbox
     {
-        private static string Hand(int id) => string.Join(",", Players[id].data.currentCards.Select(c => c.cardName));
-
         // The card list's tiles, in the order they stand.
         internal static List<SbCardTile> Tiles()
             => Resources.FindObjectsOfTypeAll<SbCardTile>().Where(t => t.gameObject.activeInHierarchy)

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Reflection;
 using Xunit;
 
@@ -7,8 +6,6 @@ namespace BetterSandbox.Tests
 {
     public class OnlineTests : Sandbox
     {
-        private static string Hand => string.Join(",", Players[0].data.currentCards.Select(c => c.cardName));
-
         private static void Request(string act, int playerID, string key)
         {
             var acts = typeof(SandboxController).GetNestedType("Act", BindingFlags.NonPublic);
@@ -20,11 +17,11 @@ namespace BetterSandbox.Tests
         {
             Do("press Space", "press F2", "wait 1", "click ADD BOT", "wait 0.5", "online client");
             Do("click RANDOM CARD", "wait 0.5");
-            string given = Hand;
+            string given = Hand(0);
             Assert.Single(Players[0].data.currentCards);
             Do("click UNDO LAST CARD", "wait 0.5");
             Assert.True(Shows("- " + given.ToUpper()));
-            Assert.Equal("", Hand);
+            Assert.Equal("", Hand(0));
 
             string map = MapManager.instance.currentMap.name;
             Do("click RANDOM MAP");
@@ -42,11 +39,11 @@ namespace BetterSandbox.Tests
             Assert.Equal(2, Players.Count);
 
             Do("click GIVE CARDS...", "wait 0.2", "click Fireball", "wait 0.5");
-            Assert.Equal("Fireball", Hand);
+            Assert.Equal("Fireball", Hand(0));
             Do("rightclick Fireball", "wait 0.5");
-            Assert.Equal("", Hand);
+            Assert.Equal("", Hand(0));
             Do("click Fireball", "wait 0.5", "click CLEAR CARDS", "wait 0.5");
-            Assert.Equal("", Hand);
+            Assert.Equal("", Hand(0));
             Do("click CLICK: GIVE CARD");
             Assert.True(Shows("HOST ONLY"));
             Assert.True(Controller.CardGiveMode);
@@ -66,10 +63,10 @@ namespace BetterSandbox.Tests
         {
             Do("press Space", "wait 0.2", "online client");
             Request("Give", 0, "Fireball");
-            Assert.Equal("", Hand);
+            Assert.Equal("", Hand(0));
             Do("online host");
             Request("Give", 0, "Fireball");
-            Assert.Equal("Fireball", Hand);
+            Assert.Equal("Fireball", Hand(0));
 
             string map = MapManager.instance.currentMap.name;
             Do("leave");

@@ -44,6 +44,8 @@ namespace BetterSandbox.Tests
         protected static void Give(int id, string card, bool bar = true)
             => ModdingUtils.Utils.Cards.instance.AddCardToPlayer(Players[id], UnboundLib.Utils.CardManager.GetCardInfoWithName(card), false, "", 0f, 0f, bar);
 
+        protected static string Hand(int id) => string.Join(",", Players[id].data.currentCards.Select(c => c.cardName));
+
         protected static string Bar(int id)
             => string.Join(",", CardBars[id].GetComponentsInChildren<TMPro.TMP_Text>(false).Select(t => t.text));
 
