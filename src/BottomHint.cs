@@ -97,7 +97,8 @@ namespace BetterSandbox
                 if (fade >= left) return;
             }
 
-            hideFrom = Time.unscaledTime;
+            // The new fade carries on from the alpha already reached, rather than from opaque.
+            hideFrom = Time.unscaledTime - (1f - group.alpha) * fade;
             fadeTime = fade;
         }
 

@@ -115,6 +115,7 @@ namespace BetterSandbox
             // first rebuild then deals every list's cards in.
             openedAt = Time.unscaledTime;
             giveToOpen = false;
+            botsOpen = false;
             openLists.Clear();
             justOpened.Clear();
             closingLists.Clear();
