@@ -7,7 +7,6 @@ using UnityEngine.UI;
 using TMPro;
 using Photon.Pun;
 using UnboundLib.Utils.UI;
-using WCMenu = UnboundLib.Utils.UI.ToggleCardsMenuHandler;
 
 namespace BetterSandbox
 {
@@ -26,10 +25,10 @@ namespace BetterSandbox
         /// </summary>
         public static CardPanel TryBuild(SandboxController owner)
         {
-            WCMenu cardMenu = WCMenu.instance;
+            ToggleCardsMenuHandler cardMenu = ToggleCardsMenuHandler.instance;
             if (cardMenu == null) return null;
-            GameObject template = AccessTools.Field(typeof(WCMenu), "categoryButtonAsset")?.GetValue(cardMenu) as GameObject;
-            ButtonColumn col = ButtonColumn.TryBuild(WCMenu.cardMenuCanvas, "CardMenu/Top/CardAmount", "CardMenu/Top/Categories/ButtonsScroll/Viewport/Content", template, "SandboxPanel", 7);
+            GameObject template = AccessTools.Field(typeof(ToggleCardsMenuHandler), "categoryButtonAsset")?.GetValue(cardMenu) as GameObject;
+            ButtonColumn col = ButtonColumn.TryBuild(ToggleCardsMenuHandler.cardMenuCanvas, "CardMenu/Top/CardAmount", "CardMenu/Top/Categories/ButtonsScroll/Viewport/Content", template, "SandboxPanel", 7);
             return col != null ? new CardPanel(owner, col) : null;
         }
         /// <summary>

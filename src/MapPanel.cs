@@ -7,7 +7,6 @@ using Photon.Pun;
 using UnityEngine.SceneManagement;
 using UnboundLib;
 using UnboundLib.Utils.UI;
-using MapTog = UnboundLib.Utils.UI.ToggleLevelMenuHandler;
 
 namespace BetterSandbox
 {
@@ -22,9 +21,9 @@ namespace BetterSandbox
         /// </summary>
         public static MapPanel TryBuild(MapPicker owner)
         {
-            MapTog toggler = MapTog.instance;
+            ToggleLevelMenuHandler toggler = ToggleLevelMenuHandler.instance;
             if (toggler == null) return null;
-            GameObject template = AccessTools.Field(typeof(MapTog), "categoryButton")?.GetValue(toggler) as GameObject;
+            GameObject template = AccessTools.Field(typeof(ToggleLevelMenuHandler), "categoryButton")?.GetValue(toggler) as GameObject;
             ButtonColumn col = ButtonColumn.TryBuild(toggler.mapMenuCanvas, "MapMenu/Top/MapAmount", "MapMenu/Top/Categories/ButtonsScroll/Viewport/Content", template, "SandboxMapPanel", 4);
             return col != null ? new MapPanel(owner, col) : null;
         }

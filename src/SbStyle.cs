@@ -13,8 +13,6 @@ using TMPro;
 using Photon.Pun;
 using UnboundLib;
 using UnboundLib.Utils.UI;
-using WCMenu = UnboundLib.Utils.UI.ToggleCardsMenuHandler;
-using MapTog = UnboundLib.Utils.UI.ToggleLevelMenuHandler;
 
 namespace BetterSandbox
 {
