@@ -67,7 +67,7 @@ namespace BetterSandbox
             // Rows go right below the target row: EVERYONE first, then the players in list order.
             int index = targetRow.transform.GetSiblingIndex() + 1;
             GameObject hostAll;
-            TextMeshProUGUI all = column.Row("SandboxPickAll", () => { owner.SetTarget(-2); CloseDropdown(); }, Refresh, out hostAll);
+            TextMeshProUGUI all = column.Row("SandboxPickAll", () => { owner.SetTarget(SandboxController.Everyone); CloseDropdown(); }, Refresh, out hostAll);
             if (all != null) all.text = "> EVERYONE (" + players.Count + ")";
             hostAll.transform.SetSiblingIndex(index++);
             dropdown.Add(hostAll);

@@ -164,7 +164,7 @@ namespace BetterSandbox
 
             // The game reads this the same way it reads its own exclusive
             // menus, so typing and space are left alone.
-            Unbound.lockInputBools["com.bravilin.rounds.bettersandbox"] = open;
+            Unbound.lockInputBools[BetterSandboxPlugin.Guid] = open;
 
             if (root == null) return;
             // Leaving the sandbox closes the menu, and Animate still runs its close.
@@ -607,7 +607,7 @@ namespace BetterSandbox
             // Poll-rate, not only when things change.
             string playerKey = string.Join(",", players.Select(p => p.playerID + ":"
                 + string.Join("/", p.data.currentCards.Select(c => c == null ? "" : c.name))))
-                + "|" + (everyone ? -2 : current?.playerID ?? -1);
+                + "|" + (everyone ? SandboxController.Everyone : current?.playerID ?? -1);
             if (force || playerKey != playersShown)
             {
                 // Rebuilding the contents while cards are settling would cut
@@ -632,9 +632,7 @@ namespace BetterSandbox
                         SbButton everyoneButton = SbButton.Create(giveToFold.Content, " ", () =>
                         {
                             ClosePickedList(int.MinValue);
-                            // -2 is the target id meaning everyone, the same value the player key
-                            // uses.
-                            owner.SetTarget(-2);
+                            owner.SetTarget(SandboxController.Everyone);
                             Refresh(true);
                         }, 40f, 22f);
                         everyoneButton.Label.text =
