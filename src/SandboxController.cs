@@ -158,8 +158,7 @@ namespace BetterSandbox
                 {
                     nextRefresh = Time.unscaledTime + 0.25f;
                     panel?.Refresh();
-                    GameObject cardMenu = ToggleCardsMenuHandler.cardMenuCanvas;
-                    HideNamed(cardMenu, "CardsPresetPanel", hiddenInCardMenu);
+                    HideNamed(ToggleCardsMenuHandler.cardMenuCanvas, "CardsPresetPanel", hiddenInCardMenu);
                 }
             }
 
@@ -686,7 +685,7 @@ namespace BetterSandbox
             targetID = i == players.Count - 1 ? Everyone : players[(i + 1) % players.Count].playerID;
         }
 
-        // ---- manpower: bots and removing players ----
+        // ---- bots and removing players ----
 
         // Offline only.
         internal string AddBot()
@@ -1312,10 +1311,10 @@ namespace BetterSandbox
         // Every round switch starts off in a fresh sandbox.
         private static void TurnOffRoundSwitches()
         {
-            foreach (var switch_ in new[] { BetterSandboxPlugin.SwitchMapWhenOneLeft, BetterSandboxPlugin.RandomCardEveryone,
+            foreach (var roundSwitch in new[] { BetterSandboxPlugin.SwitchMapWhenOneLeft, BetterSandboxPlugin.RandomCardEveryone,
                 BetterSandboxPlugin.RandomCardLosers, BetterSandboxPlugin.KeepScoreWhenOneLeft,
                 BetterSandboxPlugin.RoundPick, BetterSandboxPlugin.RoundCardEveryone, BetterSandboxPlugin.RoundCardLosers })
-                if (switch_.Value) switch_.Value = false;
+                if (roundSwitch.Value) roundSwitch.Value = false;
         }
 
         // Card bar rebuild state, and when to check the bars next.
