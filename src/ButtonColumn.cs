@@ -62,28 +62,28 @@ namespace BetterSandbox
             // are counted as part of it, so the column goes below them.
             var host = (RectTransform)block.parent;
             // Both sets of bounds are taken in the host's space so that they can be compared.
-            var x = RectTransformUtility.CalculateRelativeRectTransformBounds(host, block);
+            var bounds = RectTransformUtility.CalculateRelativeRectTransformBounds(host, block);
             // Inactive sliders are ignored.
             foreach (var slider in host.GetComponentsInChildren<Slider>(false))
             {
                 if (slider.transform.IsChildOf(block)) continue;
                 var b = RectTransformUtility.CalculateRelativeRectTransformBounds(host, slider.transform);
-                bool overlaps = b.min.x < x.max.x && b.max.x > x.min.x;
+                bool overlaps = b.min.x < bounds.max.x && b.max.x > bounds.min.x;
 
                 // With rowH 40, a slider counts if it comes within 120 of the block above or
                 // below.
-                bool below = b.min.y < x.max.y + rowH * 3 && b.max.y > x.min.y - rowH * 3;
-                if (overlaps && below) x.Encapsulate(b);
+                bool near = b.min.y < bounds.max.y + rowH * 3 && b.max.y > bounds.min.y - rowH * 3;
+                if (overlaps && near) bounds.Encapsulate(b);
             }
 
-            var gap = content.GetComponent<VerticalLayoutGroup>();
+            var contentLayout = content.GetComponent<VerticalLayoutGroup>();
             // Without a layout group, the spacing is 10% of a row, for example 4 for a 40-high
             // row.
-            float spacing = gap != null ? gap.spacing : rowH * .1f;
+            float spacing = contentLayout != null ? contentLayout.spacing : rowH * .1f;
 
             // The column starts 0.35 of a row below the block, which is 14 for a 40-high row.
-            float top = x.min.y - rowH * .35f;
-            float width = Mathf.Max(x.size.x, w);
+            float top = bounds.min.y - rowH * .35f;
+            float width = Mathf.Max(bounds.size.x, w);
             // Example: 5 rows of 40 with spacing 4 give 200 + 16 = 216.
             float full = rows * rowH + (rows - 1) * spacing;
 
@@ -97,7 +97,7 @@ namespace BetterSandbox
             // relative bounds.
             rt.anchorMin = rt.anchorMax = host.pivot;
             rt.pivot = new Vector2(.5f, 1f);
-            rt.anchoredPosition = new Vector2(x.center.x, top);
+            rt.anchoredPosition = new Vector2(bounds.center.x, top);
             rt.sizeDelta = new Vector2(width, full);
 
             // Shrink the column if it doesn't fit between its top and the bottom of its parent.
@@ -119,7 +119,7 @@ namespace BetterSandbox
             Root.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
             BetterSandboxPlugin.Log.LogInfo($"{name} added under '{block.name}': " +
-                $"{width:F0} x {full:F0} at ({x.center.x:F0}, {top:F0}), scale {scale:F2}; button {w:F0} x {rowH:F0}.");
+                $"{width:F0} x {full:F0} at ({bounds.center.x:F0}, {top:F0}), scale {scale:F2}; button {w:F0} x {rowH:F0}.");
         }
 
         private static float FirstAbove(float min, params float[] values)

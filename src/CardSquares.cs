@@ -38,11 +38,11 @@ namespace BetterSandbox
         // template square is skipped.
         public static List<KeyValuePair<CardInfo, GameObject>> LiveSquares(Player p)
         {
-            var l = new List<KeyValuePair<CardInfo, GameObject>>();
+            var squares = new List<KeyValuePair<CardInfo, GameObject>>();
             var bars = Bars();
             // playerID indexes the bars directly. An out-of-range id or a missing bar gives an
             // empty list, never null.
-            if (p == null || bars == null || p.playerID < 0 || p.playerID >= bars.Length || bars[p.playerID] == null) return l;
+            if (p == null || bars == null || p.playerID < 0 || p.playerID >= bars.Length || bars[p.playerID] == null) return squares;
             var bar = bars[p.playerID];
             var source = Source(bar);
             foreach (var b in bar.GetComponentsInChildren<CardBarButton>(true))
@@ -51,9 +51,9 @@ namespace BetterSandbox
                 if (b == null || b.gameObject == source) continue;
                 CardInfo c = null;
                 try { c = CardField?.GetValue(b) as CardInfo; } catch { }
-                if (c != null) l.Add(new KeyValuePair<CardInfo, GameObject>(c, b.gameObject));
+                if (c != null) squares.Add(new KeyValuePair<CardInfo, GameObject>(c, b.gameObject));
             }
-            return l;
+            return squares;
         }
 
         static int logs;
@@ -72,13 +72,13 @@ namespace BetterSandbox
             {
                 // The player's own bar, or else any bar there is.
                 var bars = Bars();
-                CardBar anyone = null;
+                CardBar bar = null;
                 if (bars != null)
                 {
-                    if (p != null && p.playerID >= 0 && p.playerID < bars.Length) anyone = bars[p.playerID];
-                    if (anyone == null) anyone = System.Linq.Enumerable.FirstOrDefault(bars, b => b != null);
+                    if (p != null && p.playerID >= 0 && p.playerID < bars.Length) bar = bars[p.playerID];
+                    if (bar == null) bar = System.Linq.Enumerable.FirstOrDefault(bars, b => b != null);
                 }
-                source = anyone != null ? Source(anyone) : null;
+                source = bar != null ? Source(bar) : null;
                 if (source == null) return null;
             }
             var rt = source.transform as RectTransform;

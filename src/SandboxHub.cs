@@ -376,11 +376,11 @@ namespace BetterSandbox
             RectTransform rt = (RectTransform)panel.transform;
             rt.pivot = new Vector2(0.5f, 1f);   // each column hangs from the top edge
 
-            LayoutElement width0 = panel.AddComponent<LayoutElement>();
+            LayoutElement panelWidth = panel.AddComponent<LayoutElement>();
             // The minimum equals the preferred width, so the row never squeezes a column below its
             // size.
-            width0.preferredWidth = width;
-            width0.minWidth = width;
+            panelWidth.preferredWidth = width;
+            panelWidth.minWidth = width;
 
             // Every panel is the same shape, so the stack reads as one.
             Image box = panel.AddComponent<Image>();

@@ -6,7 +6,7 @@ using UnityEngine.UI;
 
 namespace BetterSandbox {
     /// <summary>
-    /// Draws a card rising from the top of <see cref="SbSandboxMenu"/>. Hovering a card label makes that
+    /// Draws a card rising from the top of <see cref="SandboxHub"/>. Hovering a card label makes that
     /// card rise into view, and another card swaps in while one is already showing. The column's map panel
     /// moves to make room for it.
     ///
@@ -200,10 +200,10 @@ namespace BetterSandbox {
             Vector3 basePos = cardRt.localPosition;
             Rect f = LocalRect(face);
             bool any;
-            Rect vis0 = Visible(f, out any);
+            Rect visible = Visible(f, out any);
             Rect fu = Unit(f, basePos, baseScale);
             // The measured card includes whatever sticks out past the face, such as the title.
-            Rect card = any ? Union(Unit(vis0, basePos, baseScale), fu) : fu;
+            Rect card = any ? Union(Unit(visible, basePos, baseScale), fu) : fu;
             if (fu.width < 0.0001f || fu.height < 0.0001f)
                 return;
 

@@ -70,15 +70,15 @@ namespace BetterSandbox
                 {
                     // Samples at the pixel centre, so the shape stays symmetric about the texture
                     // middle.
-                    float px_ = x + 0.5f, py = y + 0.5f;
+                    float fx = x + 0.5f, fy = y + 0.5f;
                     // Nearest point of the inner square, which is shrunk by the radius on every
                     // side. The distance is zero along the straight edges and interior, so only
                     // the corners fade. Example at size 64 and radius 16: pixel (0,0) gives a
                     // distance of about 21.9 and alpha 0, while pixel (32,0) gives 15.5 and alpha
                     // 1.
-                    float cx = Mathf.Clamp(px_, radius, size - radius);
-                    float cy = Mathf.Clamp(py, radius, size - radius);
-                    float dist = Mathf.Sqrt((px_ - cx) * (px_ - cx) + (py - cy) * (py - cy));
+                    float cx = Mathf.Clamp(fx, radius, size - radius);
+                    float cy = Mathf.Clamp(fy, radius, size - radius);
+                    float dist = Mathf.Sqrt((fx - cx) * (fx - cx) + (fy - cy) * (fy - cy));
                     // One-pixel antialias ramp. Alpha is 1 at radius-0.5 from the core and 0 at
                     // radius+0.5.
                     float a = Mathf.Clamp01(radius - dist + 0.5f);
@@ -188,7 +188,7 @@ namespace BetterSandbox
                     {
                         // Prefers faces that aren't outline, italic or semi/extra/ultra variants,
                         // then the shortest name, i.e. the closest to a plain bold face.
-                        TMP_FontAsset bold = faces.Where(f => Has(f, "Bold")).OrderBy(f => Outline(f) ? 1 : 0).ThenBy(f => f.name.Length).FirstOrDefault();
+                        TMP_FontAsset bold = faces.Where(f => Has(f, "Bold")).OrderBy(f => OddVariant(f) ? 1 : 0).ThenBy(f => f.name.Length).FirstOrDefault();
                         if (bold != null)
                         {
                             MaterialReferenceManager.AddFontAsset(bold);
@@ -200,7 +200,7 @@ namespace BetterSandbox
                     {
                         // Picks the non-bold face, preferring Regular, then Book, then Medium,
                         // then anything else, with ties broken by the shortest name.
-                        TMP_FontAsset thin = faces.Where(f => !Has(f, "Bold") && !Outline(f))
+                        TMP_FontAsset thin = faces.Where(f => !Has(f, "Bold") && !OddVariant(f))
                             .OrderBy(f => Has(f, "Regular") ? 0 : Has(f, "Book") ? 1 : Has(f, "Medium") ? 2 : 3).ThenBy(f => f.name.Length).FirstOrDefault();
                         if (thin != null)
                         {
@@ -220,7 +220,7 @@ namespace BetterSandbox
         /// <summary>
         /// Name fragments treated as unsuitable variants when picking a companion face.
         /// </summary>
-        internal static bool Outline(TMP_FontAsset f) { return Has(f, "Semi") || Has(f, "Extra") || Has(f, "Ultra") || Has(f, "Italic") || Has(f, "Outline"); }
+        internal static bool OddVariant(TMP_FontAsset f) { return Has(f, "Semi") || Has(f, "Extra") || Has(f, "Ultra") || Has(f, "Italic") || Has(f, "Outline"); }
 
         public static Image Box(Transform parent, string name, Sprite sprite, Color color)
         {
